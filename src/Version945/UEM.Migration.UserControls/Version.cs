@@ -1,0 +1,4 @@
+internal static class MarketVersionInfo
+{
+    internal const int MarketVersion = 2006;
+}
