@@ -44,6 +44,8 @@ namespace UEMResult.StatsRunTypes {
 		/// The factory functions of the StatsRun subclasses, tried in this order.
 		/// </summary>
 		static FactoryFunc[] StatsRunFactories = {
+				AppV4ExportStatsRun.Factory,
+				AppV4ImportStatsRun.Factory,
         AppV5ExportStatsRun.Factory,
         AppV5ImportStatsRun.Factory,
 				AsyncStatsRun.Factory,
@@ -53,6 +55,8 @@ namespace UEMResult.StatsRunTypes {
 				PathBasedExportStatsRun.Factory,
 				PathBasedImportStatsRun.Factory,
 				PathBasedMetaStatsRun.Factory,
+				SwvExportStatsRun.Factory,
+				SwvImportStatsRun.Factory,
         ThinAppExportStatsRun.Factory,
         ThinAppImportStatsRun.Factory,
 				UemRefreshStatsRun.Factory

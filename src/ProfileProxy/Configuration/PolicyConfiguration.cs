@@ -131,6 +131,10 @@ namespace UEMResult.Configuration
       private bool RewriteConfigForSyncTool()
       {
          var localSyncDir = Path.Combine(localSyncPath, "FlexSync");
+         if (!CheckPath(localSyncDir))
+         {
+            return false;
+         }
          if (!string.IsNullOrEmpty(LogFileName))
          {
             LogFileName = Path.Combine(localSyncDir, Path.GetFileName(LogFileName));
@@ -142,7 +146,7 @@ namespace UEMResult.Configuration
       {
          if (!Directory.Exists(path))
          {
-            Logger.LogError(Event.PolicyConfiguration, "Folder '{0}' does not exist. Has sync tool run successfully?", path);
+            Logger.LogError(Logger.ErrorSyncToolPath, "Folder '{0}' does not exist. Has sync tool run successfully?", path);
             return false;
          }
          return true;

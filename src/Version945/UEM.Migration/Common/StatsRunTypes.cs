@@ -1,5 +1,4 @@
 using System.Xml;
-using UEMResult.Properties;
 
 namespace UEMResult.StatsRunTypes
 {
@@ -13,7 +12,7 @@ namespace UEMResult.StatsRunTypes
         {
             var items = statsXml.SelectNodes("/stats/stats[@type='Config']/item[@name]");
             if (items.Count != 1) { // should not happen
-                Logger.LogError(MessageCode.APP_V4_UNEXPECTED_XML, "Unexpected source XML");
+                Logger.LogError(Logger.ErrorUnexpectedSourceXml, "Unexpected source XML");
                 return;
             }
             var item = items[0];
@@ -32,7 +31,7 @@ namespace UEMResult.StatsRunTypes
                     return false;
                 }
                 if (name.IndexOf(@"\silos\", ndx + 1, System.StringComparison.InvariantCultureIgnoreCase) != -1) {
-                    Logger.LogError(MessageCode.APP_V4_FOUND_MULTIPLE_TIMES, "Found '{0}' multiple times", @"\silos\");
+                    Logger.LogError(Logger.ErrorSiloPath, "Found '{0}' multiple times", @"\silos\");
                     return false;
                 }
 
@@ -64,7 +63,7 @@ namespace UEMResult.StatsRunTypes
                     return false;
                 }
                 if (name.IndexOf(@"\general\", ndx + 1, System.StringComparison.InvariantCultureIgnoreCase) != -1) {
-                    Logger.LogError(MessageCode.APP_V4_FOUND_MULTIPLE_TIMES_GENERAL, "Found '{0}' multiple times", @"\general\");
+                    Logger.LogError(Logger.ErrorGeneralPath, "Found '{0}' multiple times", @"\general\");
                     return false;
                 }
 
