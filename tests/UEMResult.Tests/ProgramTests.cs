@@ -73,7 +73,6 @@ namespace UEMResult.Tests {
 				RedirectStandardOutput = true
 			};
 			info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(root, "data");
-			info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Hklm;
 			info.EnvironmentVariables.Remove("HOMESHARE");
 			if (homeShare != null) {
 				info.EnvironmentVariables["HOMESHARE"] = homeShare;
