@@ -83,7 +83,7 @@ namespace UEMResult {
 							}
 
 							if (statsRun == null) {
-								Logger.LogError(Logger.ErrorInvalidLine, "Invalid data '{0}'", entry.Substring(0, 70));
+								Logger.LogError(Logger.ErrorInvalidLine, "Invalid data '{0}'", entry.Substring(0, Math.Min(entry.Length, 70)));
 							} else if (string.IsNullOrEmpty(statsRun.StartTime)) {
 								Logger.Log("Empty run -- skipping");
 							} else if (runs.ContainsKey(statsRun.Id)) {

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Xml;
 
 namespace UEMResult.StatsRunTypes {
@@ -22,17 +23,18 @@ namespace UEMResult.StatsRunTypes {
 			var targetXml = GetXml(otherRun);
 			foreach (XmlNode statsNode in statsXml.SelectNodes(@"/stats/stats[@type]")) {
 				var type = statsNode.Attributes["type"].Value;
-				var matchingStatsNode = targetXml.SelectSingleNode(string.Format(@"/stats/stats[@type='{0}']", type));
+				var matchingStatsNode = targetXml.SelectNodes(@"/stats/stats[@type]").Cast<XmlNode>()
+					.FirstOrDefault(node => node.Attributes["type"].Value == type);
 				if (matchingStatsNode == null) {
 					Logger.LogError(Logger.ErrorNoCorrespondingElement,
 						"No corresponding <stats type='{0}' /> element in target...", type);
 					continue;
 				}
 
-				foreach (XmlNode item in statsNode.SelectNodes(@"item[@name][@time][@result]")) {
+				foreach (XmlNode item in statsNode.SelectNodes(@"item[@name][@time][@result]").Cast<XmlNode>().ToList()) {
 					var name = item.Attributes["name"].Value;
-					var matchingItem = matchingStatsNode.SelectSingleNode(
-							string.Format(@"item[@name='{0}'][@result='Scheduled']", name));
+					var matchingItem = matchingStatsNode.SelectNodes(@"item[@name][@result='Scheduled']").Cast<XmlNode>()
+							.FirstOrDefault(node => node.Attributes["name"].Value == name);
 					if (matchingItem == null) {
 						var xmlAttribute = statsXml.CreateAttribute(@"mergeResult");
 						xmlAttribute.Value = @"Unmatched";

@@ -229,9 +229,9 @@ namespace UEMResult.Tests {
 			var logFile = LogFile("logs");
 			Set(Registry.CurrentUser, ArgumentsKey, "LogFileName", logFile);
 			Input("UEMResult.xml",
-				Stats("Path-based Import", "IFP#1-S1", "2026-12-10T08:00:00", ConfigPath + "A.ini", "Scheduled"),
+				Stats("Path-based Import", "IFP#1-S1", "2026-12-10T08:00:00", ConfigPath + "O'Neil.ini", "Scheduled"),
 				"<stats type=\"Async\" id=\"IFP#2-S1\" refId=\"IFP#1-S1\" offset=\"60\"><stats type=\"Config\">" +
-					"<item name=\"" + ConfigPath + "A.ini\" time=\"2026-12-10T08:01:00\" result=\"Success\"/>" +
+					"<item name=\"" + ConfigPath + "O'Neil.ini\" time=\"2026-12-10T08:01:00\" result=\"Success\"/>" +
 					"<item name=\"" + ConfigPath + "B.ini\" time=\"2026-12-10T08:02:00\" result=\"Success\"/></stats></stats>",
 				Stats("Path-based Import", "IFP#3-S1", "2026-12-10T08:03:00", ConfigPath + "Word.ini", "Success", " refId=\"IFP#4-S1\""),
 				"<stats type=\"DirectFlex Import\" id=\"IFP#4-S1\" offset=\"60\"><stats type=\"Config\">" +
