@@ -144,12 +144,12 @@ namespace UEMResult {
 		}
 
 		void GroupRunsBySession() {
-			foreach (StatsRun otherRun in runs.Values) {
-				var logonId = otherRun.LogonId ?? otherRun.Id;
+			foreach (StatsRun run in runs.Values) {
+				var logonId = run.LogonId ?? run.Id;
 				if (!runsGroupedByLogonSession.ContainsKey(logonId)) {
 					runsGroupedByLogonSession[logonId] = new List<StatsRun>();
 				}
-				runsGroupedByLogonSession[logonId].Add(otherRun);
+				runsGroupedByLogonSession[logonId].Add(run);
 			}
 		}
 

@@ -72,7 +72,7 @@ namespace UEMResult.Configuration
 
       public bool ReadBooleanFromPolicy(string valueName)
       {
-         var result = (bool)false;
+         var result = false;
          this.Read(valueName, ref result);
          return result;
       }

@@ -14,8 +14,7 @@ namespace UEMResult.StatsRunTypes {
       if ((this is FileBasedExportStatsRun) && (otherRun is PathBasedExportStatsRun)) {
         return IncorporateFileBasedExportIntoPathBasedExport(otherRun);
       }
-      var name = @"/stats/stats[@type='Config']/item[@name][@result]";
-      XmlNodeList items = statsXml.SelectNodes(name);
+      XmlNodeList items = statsXml.SelectNodes(@"/stats/stats[@type='Config']/item[@name][@result]");
       if (items.Count != 1) {
         Logger.LogError(Logger.ErrorUnexpectedSourceXml, "Unexpected source XML");
         return false;
@@ -61,8 +60,7 @@ namespace UEMResult.StatsRunTypes {
 
     bool IncorporateFileBasedExportIntoPathBasedExport(StatsRun pathBasedExportRun)
     {
-      var name = @"/stats/stats[@type='Config']/item[@name][@result]";
-      XmlNodeList items = statsXml.SelectNodes(name);
+      XmlNodeList items = statsXml.SelectNodes(@"/stats/stats[@type='Config']/item[@name][@result]");
       if (items.Count != 1)
       {
         Logger.LogError(Logger.ErrorUnexpectedSourceXml, "Unexpected source XML");
@@ -93,7 +91,7 @@ namespace UEMResult.StatsRunTypes {
       }      
       item.ParentNode.RemoveChild(item);
 
-      item = targetXmlDocument.DocumentElement.OwnerDocument.ImportNode(item, true);
+      item = targetXmlDocument.ImportNode(item, true);
       var typeAttribute = targetXmlDocument.CreateAttribute("type");
       typeAttribute.Value = "DirectFlexPendingExport";
       item.Attributes.Append(typeAttribute);
